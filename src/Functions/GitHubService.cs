@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Data;
 using System.IO;
 using System.IO.Compression;
@@ -17,7 +18,7 @@ namespace RalviTor.Src.Functions
         private string hostName = Environment.MachineName;
         public GitHubService(string accessToken)
         {
-            _githubClient = new GitHubClient(new ProductHeaderValue("MyWpfApp"));
+            _githubClient = new GitHubClient(new ProductHeaderValue("MyWpfApp"), new Uri(ConfigurationManager.AppSettings["GitHubApi"]));
             _githubClient.Credentials = new Credentials(accessToken);
         }
 

@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.Data;
 using System.Data.SqlClient;
 using System.Threading.Tasks;
@@ -39,7 +40,7 @@ namespace RalviTor.Src.Functions
     {
         public static SqlConnection Conectar(Database database)
         {
-            string NomeServidor = "sqlserver.example";
+            string NomeServidor = ConfigurationManager.AppSettings["NomeServidorSQL"];
             string[] logpsw = { "<sql-user>", "<sql-password>" };
             string[] logpsw_ = { "<sql-user-dados>", "<sql-password-dados>" };
 
