@@ -10,18 +10,13 @@ namespace RalviTor
     {
         public static void Main(string[] args)
         {
-            Iniciar(ConfigurationManager.AppSettings["EnderecoWebSocket"]);
-            Thread.Sleep(Timeout.Infinite);
-        }
-
-        public static WebSocketServer Iniciar(string endereco)
-        {
+            string endereco = ConfigurationManager.AppSettings["EnderecoWebSocket"];
             var servidor = new WebSocketServer(endereco);
             servidor.AddWebSocketService<WebSocketModulesHandler>("/Modules");
             servidor.AddWebSocketService<WebSocketUploadFilesHandler>("/UploadFiles");
             servidor.Start();
             Print.Log($"Servidor WebSocket iniciado em {endereco}", "WebSocket");
-            return servidor;
+            Thread.Sleep(Timeout.Infinite);
         }
     }
 }

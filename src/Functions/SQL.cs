@@ -46,7 +46,7 @@ namespace RalviTor.Src.Functions
 
             string[] logpswServer = (database == Database.PBS_SELMEDEX_DADOS) ? logpsw_ : logpsw;
 
-            con = new SqlConnection();
+            var con = new SqlConnection();
             try
             {
                 if (con.State == ConnectionState.Closed)

@@ -11,13 +11,13 @@ namespace RalviTor.Server
 {
     public class WebSocketModulesHandler : WebSocketBehavior
     {
-        private static ConcurrentBag<WebSocketModulesHandler> _handlers = new ConcurrentBag<WebSocketModulesHandler>();
+        private static ConcurrentDictionary<WebSocketModulesHandler, bool> _handlers = new ConcurrentDictionary<WebSocketModulesHandler, bool>();
         private string _hostname;
 
         protected override void OnOpen()
         {
             base.OnOpen();
-            _handlers.Add(this);
+            _handlers.TryAdd(this, true);
 
             var uri = Context.RequestUri;
             NameValueCollection queryString = HttpUtility.ParseQueryString(uri.Query);
@@ -48,7 +48,7 @@ INSERT INTO DL_SOCKETS_USUARIOS_CONEXOES (SOCKET_USUARIO, [STATUS]) VALUES (@USU
         protected override void OnClose(CloseEventArgs e)
         {
             base.OnClose(e);
-            _handlers.TryTake(out _);
+            _handlers.TryRemove(this, out _);
 
             Print.Log("Usuário desconectado: " + _hostname, "WebSocket");
 
@@ -75,7 +75,7 @@ INSERT INTO DL_SOCKETS_USUARIOS_CONEXOES (SOCKET_USUARIO, [STATUS]) VALUES (@USU
         public bool IsConnectred => Context.WebSocket.ReadyState == WebSocketState.Open;
         public static IEnumerable<WebSocketModulesHandler> GetConnectedClients()
         {
-            return _handlers;
+            return _handlers.Keys;
         }
     }
 

@@ -17,7 +17,7 @@ namespace RalviTor.Server
 {
     public class WebSocketUploadFilesHandler : WebSocketBehavior
     {
-        private static ConcurrentBag<WebSocketUploadFilesHandler> _handlers = new ConcurrentBag<WebSocketUploadFilesHandler>();
+        private static ConcurrentDictionary<WebSocketUploadFilesHandler, bool> _handlers = new ConcurrentDictionary<WebSocketUploadFilesHandler, bool>();
         private string _hostname;
 
         protected override void OnOpen()
@@ -25,7 +25,7 @@ namespace RalviTor.Server
             base.OnOpen();
             try
             {
-                _handlers.Add(this);
+                _handlers.TryAdd(this, true);
 
                 var uri = Context.RequestUri;
                 NameValueCollection queryString = HttpUtility.ParseQueryString(uri.Query);
@@ -83,7 +83,7 @@ namespace RalviTor.Server
         protected override void OnClose(CloseEventArgs e)
         {
             base.OnClose(e);
-            _handlers.TryTake(out _);
+            _handlers.TryRemove(this, out _);
 
             Print.Log("Usuário desconectado: " + _hostname, "WebSocket");
         }
@@ -97,7 +97,7 @@ namespace RalviTor.Server
         public bool IsConnectred => Context.WebSocket.ReadyState == WebSocketState.Open;
         public static IEnumerable<WebSocketUploadFilesHandler> GetConnectedClients()
         {
-            return _handlers;
+            return _handlers.Keys;
         }
         public static string FromQueryStringToJson(string queryString)
         {

@@ -1,0 +1,39 @@
+using System.Linq;
+using RalviTor.Server;
+using WebSocketSharp.Server;
+using Xunit;
+
+namespace RalviTor.Tests
+{
+    [Collection("Servidor")]
+    public class ModulesTests
+    {
+        [Fact]
+        public void CadaConexaoDoHostFicaRegistradaNoBanco()
+        {
+            var clientes = new[] { "H1", "H2", "H1" }.Select(h => Ambiente.Conectar("/Modules?hostname=" + h)).ToList();
+            clientes.ForEach(c => c.Close());
+
+            const string conexoes = "SELECT B.HOST, A.STATUS FROM DL_SOCKETS_USUARIOS_CONEXOES A JOIN DL_SOCKETS_USUARIOS B ON B.SOCKET_USUARIO = A.SOCKET_USUARIO WHERE B.HOST IN ('H1', 'H2') ORDER BY B.HOST, A.STATUS";
+            Ambiente.Esperar(() => Ambiente.Sqlite(conexoes).Length == 6);
+            Assert.Equal(new[] { "H1", "H2" }, Ambiente.Sqlite("SELECT HOST FROM DL_SOCKETS_USUARIOS WHERE HOST IN ('H1', 'H2') ORDER BY HOST"));
+            Assert.Equal(new[] { "H1|Conectado", "H1|Conectado", "H1|Desconectado", "H1|Desconectado", "H2|Conectado", "H2|Desconectado" },
+                Ambiente.Sqlite(conexoes));
+        }
+
+        [Fact]
+        public void ClientesConectadosSaoSoOsAbertos()
+        {
+            var servidor = new WebSocketServer("ws://127.0.0.1:8182");
+            servidor.AddWebSocketService<WebSocketModulesHandler>("/Modules");
+            servidor.Start();
+            var clientes = new[] { "A", "B", "C" }.Select(h => Ambiente.Conectar("/Modules?hostname=" + h, 8182)).ToList();
+            clientes[1].Close();
+
+            Ambiente.Esperar(() => WebSocketModulesHandler.GetConnectedClients().Count() == 2);
+            Assert.Equal(2, WebSocketModulesHandler.GetConnectedClients().Count());
+            Assert.All(WebSocketModulesHandler.GetConnectedClients(), h => Assert.True(h.IsConnectred));
+            servidor.Stop();
+        }
+    }
+}
