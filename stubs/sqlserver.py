@@ -3,10 +3,11 @@
 # SqlClient do Mono usa com a classe SQL) que entrega cada comando T-SQL do projeto ao SQLite.
 # Cada banco (INITIAL CATALOG) é o arquivo PASTA/<banco>.db, criado com src/Database/<banco>.sql.
 # Uso: python3 stubs/sqlserver.py PASTA   (endereço: NomeServidorSQL de src/App.config)
-import os, re, socketserver, sqlite3, struct, sys
+import os, re, socketserver, sqlite3, struct, sys, threading
 import xml.etree.ElementTree as ET
 
 SRC = os.path.join(os.path.dirname(os.path.abspath(__file__)), '..', 'src')
+LOCK = threading.Lock()
 KEYWORDS = re.compile(r"'|\(|\)|\b(?:CREATE|IF|BEGIN|END|DECLARE|INSERT|UPDATE|DELETE|SELECT)\b", re.I)
 
 
@@ -53,13 +54,12 @@ def execute(db, sql, params):
 
 
 def open_db(folder, name):
-    path = os.path.join(folder, name + '.db')
-    new = not os.path.exists(path)
-    db = sqlite3.connect(path, check_same_thread=False, isolation_level=None)
+    db = sqlite3.connect(os.path.join(folder, name + '.db'), check_same_thread=False, isolation_level=None)
     db.execute('PRAGMA busy_timeout = 5000')
-    if new:
-        with open(os.path.join(SRC, 'Database', name + '.sql'), encoding='utf-8') as f:
-            execute(db, re.sub(r'\S+ IDENTITY', 'INTEGER', f.read()), {})
+    with LOCK:  # tabelas criadas pelo esquema no primeiro uso
+        if not db.execute('SELECT 1 FROM sqlite_master').fetchone():
+            with open(os.path.join(SRC, 'Database', name + '.sql'), encoding='utf-8') as f:
+                execute(db, re.sub(r'\S+ IDENTITY', 'INTEGER', f.read()), {})
     return db
 
 

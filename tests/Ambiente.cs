@@ -74,7 +74,7 @@ namespace RalviTor.Tests
         /// <summary>Executa a query no arquivo SQLite do substituto do SQL Server; uma linha por registro, campos separados por '|'.</summary>
         public static string[] Sqlite(string query)
         {
-            var python = "import sqlite3,sys; c=sqlite3.connect(sys.argv[1]); [print(*r, sep='|') for r in c.execute(sys.argv[2])]; c.commit()";
+            var python = "import sqlite3,sys; c=sqlite3.connect('file:'+sys.argv[1]+'?mode=rw', uri=True); [print(*r, sep='|') for r in c.execute(sys.argv[2])]; c.commit()";
             var banco = Path.Combine(Pasta, "sqlserver", "PBS_SELMEDEX_DADOS.db");
             var processo = Process.Start(new ProcessStartInfo("python3", $"-c \"{python}\" \"{banco}\" \"{query}\"") { UseShellExecute = false, RedirectStandardOutput = true });
             var saida = processo.StandardOutput.ReadToEnd();

@@ -12,9 +12,10 @@ namespace RalviTor.Tests
         public void CadaConexaoDoHostFicaRegistradaNoBanco()
         {
             var clientes = new[] { "H1", "H2", "H1" }.Select(h => Ambiente.Conectar("/Modules?hostname=" + h)).ToList();
+            const string conexoes = "SELECT B.HOST, A.STATUS FROM DL_SOCKETS_USUARIOS_CONEXOES A JOIN DL_SOCKETS_USUARIOS B ON B.SOCKET_USUARIO = A.SOCKET_USUARIO WHERE B.HOST IN ('H1', 'H2') ORDER BY B.HOST, A.STATUS";
+            Ambiente.Esperar(() => Ambiente.Sqlite(conexoes).Length == 3);
             clientes.ForEach(c => c.Close());
 
-            const string conexoes = "SELECT B.HOST, A.STATUS FROM DL_SOCKETS_USUARIOS_CONEXOES A JOIN DL_SOCKETS_USUARIOS B ON B.SOCKET_USUARIO = A.SOCKET_USUARIO WHERE B.HOST IN ('H1', 'H2') ORDER BY B.HOST, A.STATUS";
             Ambiente.Esperar(() => Ambiente.Sqlite(conexoes).Length == 6);
             Assert.Equal(new[] { "H1", "H2" }, Ambiente.Sqlite("SELECT HOST FROM DL_SOCKETS_USUARIOS WHERE HOST IN ('H1', 'H2') ORDER BY HOST"));
             Assert.Equal(new[] { "H1|Conectado", "H1|Conectado", "H1|Desconectado", "H1|Desconectado", "H2|Conectado", "H2|Desconectado" },
