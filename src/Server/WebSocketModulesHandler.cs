@@ -44,6 +44,7 @@ INSERT INTO DL_SOCKETS_USUARIOS_CONEXOES (SOCKET_USUARIO, [STATUS]) VALUES (@USU
             var receivedMsg = e.Data;
             Print.Log($"Mensagem recebida: {receivedMsg}", "WebSocket");
             var result = CommandHandle.Received(receivedMsg);
+            Send(result);
         }
         protected override void OnClose(CloseEventArgs e)
         {

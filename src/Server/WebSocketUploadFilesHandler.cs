@@ -78,6 +78,7 @@ namespace RalviTor.Server
                 var receivedMsg = e.Data;
                 Print.Log($"Mensagem recebida: {receivedMsg}", "WebSocket");
                 var result = CommandHandle.Received(receivedMsg);
+                Send(result);
             }
         }
         protected override void OnClose(CloseEventArgs e)
