@@ -49,13 +49,11 @@ def execute(db, sql, params):
         elif kw not in ('BEGIN', 'END'):
             cur = db.execute(s, params)
             results.append(([d[0] for d in cur.description], cur.fetchall()) if cur.description else cur.rowcount)
-    db.commit()
     return results
 
 
 def open_db(folder, name):
     db = sqlite3.connect(os.path.join(folder, name + '.db'), check_same_thread=False, isolation_level=None)
-    db.execute('PRAGMA busy_timeout = 5000')
     with LOCK:  # tabelas criadas pelo esquema no primeiro uso
         if not db.execute('SELECT 1 FROM sqlite_master').fetchone():
             with open(os.path.join(SRC, 'Database', name + '.sql'), encoding='utf-8') as f:

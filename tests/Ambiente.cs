@@ -36,7 +36,7 @@ namespace RalviTor.Tests
 
         private void Iniciar(string programa, string argumentos, int porta)
         {
-            _processos.Add(Process.Start(new ProcessStartInfo(programa, argumentos) { UseShellExecute = false, RedirectStandardError = true }));
+            _processos.Add(Process.Start(new ProcessStartInfo(programa, argumentos) { UseShellExecute = false }));
             Esperar(() => { try { new TcpClient("127.0.0.1", porta).Close(); return true; } catch (SocketException) { return false; } });
         }
 
