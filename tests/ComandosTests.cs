@@ -56,6 +56,19 @@ namespace RalviTor.Tests
         }
 
         [Fact]
+        public void MensagemQueNaoEJsonVaiPeloOnErrorDoHandler()
+        {
+            const string status = "SELECT A.STATUS FROM DL_SOCKETS_USUARIOS_CONEXOES A JOIN DL_SOCKETS_USUARIOS B ON B.SOCKET_USUARIO = A.SOCKET_USUARIO WHERE B.HOST = 'H3'";
+            using (var cliente = Ambiente.Conectar("/Modules?hostname=H3"))
+            {
+                cliente.Send("isto não é JSON");
+                Ambiente.Esperar(() => Ambiente.Sqlite(status).Contains("Desconectado(Erro)"));
+            }
+
+            Assert.Equal(new[] { "Conectado", "Desconectado(Erro)" }, Ambiente.Sqlite(status).Take(2));
+        }
+
+        [Fact]
         public void BaixaOModuloNaPastaGuardandoSoProgram()
         {
             var pasta = Directory.CreateDirectory(Path.Combine(Ambiente.Pasta, "download")).FullName;
