@@ -43,6 +43,7 @@ namespace RalviTor.Tests
         public void Dispose()
         {
             _processos.ForEach(p => p.Kill());
+            Directory.Delete(Pasta, true);
         }
 
         public static void Esperar(Func<bool> condicao)
