@@ -1,3 +1,4 @@
+using System.IO;
 using System.Linq;
 using RalviTor.Server;
 using WebSocketSharp.Server;
@@ -11,12 +12,18 @@ namespace RalviTor.Tests
         [Fact]
         public void CadaConexaoDoHostFicaRegistradaNoBanco()
         {
-            var clientes = new[] { "H1", "H2", "H1" }.Select(h => Ambiente.Conectar("/Modules?hostname=" + h)).ToList();
             const string conexoes = "SELECT B.HOST, A.STATUS FROM DL_SOCKETS_USUARIOS_CONEXOES A JOIN DL_SOCKETS_USUARIOS B ON B.SOCKET_USUARIO = A.SOCKET_USUARIO WHERE B.HOST IN ('H1', 'H2') ORDER BY B.HOST, A.STATUS";
+            var clientes = new[] { "H1", "H2", "H1" }.Select((h, i) =>
+            {
+                if (i == 1) Ambiente.Esperar(() => Ambiente.Sqlite(conexoes).Length == 1); // H1 já registrado antes da segunda conexão de H1
+                return Ambiente.Conectar("/Modules?hostname=" + h);
+            }).ToList();
             Ambiente.Esperar(() => Ambiente.Sqlite(conexoes).Length == 3);
             clientes.ForEach(c => c.Close());
 
             Ambiente.Esperar(() => Ambiente.Sqlite(conexoes).Length == 6);
+            // As conexões com o banco (porta 14330 = 37FA) voltam ao pool: no máximo uma por cliente aberto ao mesmo tempo
+            Assert.InRange(File.ReadAllLines("/proc/net/tcp").Count(l => l.Contains(":37FA 01 ")), 1, 3);
             Assert.Equal(new[] { "H1", "H2" }, Ambiente.Sqlite("SELECT HOST FROM DL_SOCKETS_USUARIOS WHERE HOST IN ('H1', 'H2') ORDER BY HOST"));
             Assert.Equal(new[] { "H1|Conectado", "H1|Conectado", "H1|Desconectado", "H1|Desconectado", "H2|Conectado", "H2|Desconectado" },
                 Ambiente.Sqlite(conexoes));

@@ -55,8 +55,9 @@ namespace RalviTor.Src.Functions
                     con.Open();
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                throw new Exception($"Erro ao conectar no banco {database}: {ex.Message}");
             }
 
             return con;
@@ -79,7 +80,7 @@ namespace RalviTor.Src.Functions
                             cmd.Parameters.AddWithValue(Variavel[0], Variavel[1]);
                         }
                     }
-                    return cmd.ExecuteReader();
+                    return cmd.ExecuteReader(CommandBehavior.CloseConnection);
                 }
             }
             catch (Exception)
@@ -95,7 +96,8 @@ namespace RalviTor.Src.Functions
             {
                 if (Query is null || Query == "") { return null; }
 
-                using (var cmd = new SqlCommand(Query, Conectar(Database)))
+                using (var con = Conectar(Database))
+                using (var cmd = new SqlCommand(Query, con))
                 {
                     if (!(Parametros is null))
                     {
@@ -113,9 +115,9 @@ namespace RalviTor.Src.Functions
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                return null;
+                throw new Exception($"Erro ao consultar o banco: {ex.Message}");
             }
 
         }
@@ -134,7 +136,8 @@ namespace RalviTor.Src.Functions
             {
                 if (Query is null || Query == "") { return -1; }
 
-                using (SqlCommand cmd = new SqlCommand(Query, Conectar(Database)))
+                using (var con = Conectar(Database))
+                using (SqlCommand cmd = new SqlCommand(Query, con))
                 {
                     if (!(Parametros is null))
                     {
