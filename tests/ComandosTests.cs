@@ -75,12 +75,15 @@ namespace RalviTor.Tests
             Directory.CreateDirectory(Path.Combine(pasta, "Program"));
             Directory.CreateDirectory(Path.Combine(pasta, "antiga"));
             File.WriteAllText(Path.Combine(pasta, "antigo.dll"), "");
+            var lib = Directory.CreateDirectory(Path.Combine(Ambiente.Pasta, "github", "acme", "modulo-b", "lib")).FullName;
+            File.WriteAllText(Path.Combine(lib, "dependencia.dll"), "dependencia");
 
             var resposta = Ambiente.Comando(JsonConvert.SerializeObject(new { Command = "DownloadRepository", Repository = new { Name = "modulo-b", Organization = "acme", DirectoryInstalled = pasta } }));
 
             Assert.Equal("Repositório modulo-b baixado com sucesso.", resposta);
-            Assert.Equal(new[] { "Program", "README.md", "modulo-b.dll" }, Directory.GetFileSystemEntries(pasta).Select(Path.GetFileName).OrderBy(n => n, StringComparer.Ordinal));
+            Assert.Equal(new[] { "Program", "README.md", "lib", "modulo-b.dll" }, Directory.GetFileSystemEntries(pasta).Select(Path.GetFileName).OrderBy(n => n, StringComparer.Ordinal));
             Assert.Equal("modulo-b", File.ReadAllText(Path.Combine(pasta, "modulo-b.dll")));
+            Assert.Equal("dependencia", File.ReadAllText(Path.Combine(pasta, "lib", "dependencia.dll")));
         }
     }
 }

@@ -49,7 +49,7 @@ namespace RalviTor.Src.Functions
                             Description = repo.Description,
                             Url = repo.HtmlUrl,
                             Readme = await GetReadmeContent(organizationName, repo.Name),
-                            LastUpdated = repo.PushedAt.Value
+                            LastUpdated = repo.PushedAt ?? repo.CreatedAt
                         };
                         var readmeContent = await GetReadmeContent(organizationName, repo.Name);
                         githubRepository.Readme = readmeContent;
@@ -64,7 +64,7 @@ namespace RalviTor.Src.Functions
                             string dllPath = config != null ? config.fileName : string.Empty;
                             var dllPathFile = Path.Combine(repository.DirectoryInstalled, !string.IsNullOrEmpty(dllPath) ? dllPath : "notFound.error");
                             DateTime lastUpdateLocal = DateTime.Parse(repository.LastUpdated.ToString());
-                            DateTime lastUpdateRemote = DateTime.Parse(repo.PushedAt.ToString());
+                            DateTime lastUpdateRemote = DateTime.Parse(githubRepository.LastUpdated.ToString());
                             if (repository != null && lastUpdateRemote > lastUpdateLocal || !File.Exists(dllPathFile))
                             {
                                 repositoryList.Add(githubRepository);
@@ -81,9 +81,9 @@ namespace RalviTor.Src.Functions
 
                 return repositoryList;
             }
-            catch (System.Exception)
+            catch (System.Exception ex)
             {
-                return new List<GitHubRepository>();
+                throw new Exception($"Erro ao listar os repositórios: {ex.Message}");
             }
 
 
@@ -121,13 +121,17 @@ namespace RalviTor.Src.Functions
                 Directory.CreateDirectory(tempDirectory);
                 ZipFile.ExtractToDirectory(zipPath, tempDirectory);
 
-                // Mover os arquivos extraídos para o diretório de destino
+                // Mover os arquivos e as pastas extraídos para o diretório de destino
                 var extractedDirectory = Directory.GetDirectories(tempDirectory)[0];
                 foreach (var file in Directory.GetFiles(extractedDirectory))
                 {
                     var fileName = Path.GetFileName(file);
                     var destFile = Path.Combine(repo.DirectoryInstalled, fileName);
                     File.Move(file, destFile);
+                }
+                foreach (var dir in Directory.GetDirectories(extractedDirectory))
+                {
+                    Directory.Move(dir, Path.Combine(repo.DirectoryInstalled, Path.GetFileName(dir)));
                 }
 
                 Directory.Delete(tempDirectory, true);
