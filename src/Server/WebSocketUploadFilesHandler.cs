@@ -106,7 +106,8 @@ namespace RalviTor.Server
                 .Split('&')
                 .Select(part => part.Split('='))
                 .Where(part => part.Length == 2)
-                .ToDictionary(part => part[0], part => WebUtility.UrlDecode(part[1]));
+                .GroupBy(part => part[0])
+                .ToDictionary(g => g.Key, g => string.Join(",", g.Select(part => WebUtility.UrlDecode(part[1]))));
 
             return JsonConvert.SerializeObject(parameters, Formatting.Indented);
         }
