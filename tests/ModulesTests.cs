@@ -40,7 +40,7 @@ namespace RalviTor.Tests
 
             Ambiente.Esperar(() => WebSocketModulesHandler.GetConnectedClients().Count() == 2);
             Assert.Equal(2, WebSocketModulesHandler.GetConnectedClients().Count());
-            Assert.All(WebSocketModulesHandler.GetConnectedClients(), h => Assert.True(h.IsConnectred));
+            Assert.All(WebSocketModulesHandler.GetConnectedClients(), h => Assert.True(h.IsConnected));
             servidor.Stop();
         }
     }

@@ -182,8 +182,8 @@ namespace RalviTor.Src.Functions
             try
             {
                 string directoryPath = Path.Combine(Directories.LogPath, nameService);
-                string DateTimr = DateTime.Now.ToString("MM-yyyy");
-                string nameDir = Path.Combine(directoryPath, DateTimr);
+                string monthYear = DateTime.Now.ToString("MM-yyyy");
+                string nameDir = Path.Combine(directoryPath, monthYear);
                 string logFileName = Path.Combine(nameDir, $"{DateTime.Now.ToString("dd-MM-yyyy")}.log");
                 if (!Directory.Exists(nameDir))
                     Directory.CreateDirectory(nameDir);

@@ -73,7 +73,7 @@ INSERT INTO DL_SOCKETS_USUARIOS_CONEXOES (SOCKET_USUARIO, [STATUS]) VALUES (@USU
 INSERT INTO DL_SOCKETS_USUARIOS_CONEXOES (SOCKET_USUARIO, [STATUS]) VALUES (@USUARIO, 'Desconectado(Erro)')";
             sql.Exec(query, new[] { $"@HOST={_hostname}" }, Database.PBS_SELMEDEX_DADOS);
         }
-        public bool IsConnectred => Context.WebSocket.ReadyState == WebSocketState.Open;
+        public bool IsConnected => Context.WebSocket.ReadyState == WebSocketState.Open;
         public static IEnumerable<WebSocketModulesHandler> GetConnectedClients()
         {
             return _handlers.Keys;

@@ -95,7 +95,7 @@ namespace RalviTor.Server
 
             Print.Log("Usuário desconectado: " + _hostname, "WebSocket");
         }
-        public bool IsConnectred => Context.WebSocket.ReadyState == WebSocketState.Open;
+        public bool IsConnected => Context.WebSocket.ReadyState == WebSocketState.Open;
         public static IEnumerable<WebSocketUploadFilesHandler> GetConnectedClients()
         {
             return _handlers.Keys;
