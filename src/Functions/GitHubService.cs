@@ -40,7 +40,7 @@ namespace RalviTor.Src.Functions
                 {
                     bool repoNameInDataView = dataView.Table.Rows.Cast<DataRow>().Any(row => row["NOME"].ToString() == repo.Name);
 
-                    if (dataView.Count == 0 || repoNameInDataView != false)
+                    if (dataView.Count == 0 || repoNameInDataView)
                     {
 
                         var githubRepository = new GitHubRepository
@@ -51,10 +51,8 @@ namespace RalviTor.Src.Functions
                             Readme = await GetReadmeContent(organizationName, repo.Name),
                             LastUpdated = repo.PushedAt ?? repo.CreatedAt
                         };
-                        var readmeContent = await GetReadmeContent(organizationName, repo.Name);
-                        githubRepository.Readme = readmeContent;
-                        var patModules = File.ReadAllText(Path.Combine(Directories.RootPath, "modules.json"));
-                        var repositoriesLocal = JsonConvert.DeserializeObject<List<GitHubRepository>>(patModules) ?? new List<GitHubRepository>();
+                        var modulesJson = File.ReadAllText(Path.Combine(Directories.RootPath, "modules.json"));
+                        var repositoriesLocal = JsonConvert.DeserializeObject<List<GitHubRepository>>(modulesJson) ?? new List<GitHubRepository>();
                         var repository = repositoriesLocal.FirstOrDefault(r => r.Name == repo.Name);
                         if (repository != null)
                         {
@@ -63,9 +61,9 @@ namespace RalviTor.Src.Functions
                             dynamic config = JsonConvert.DeserializeObject(configContent);
                             string dllPath = config != null ? config.fileName : string.Empty;
                             var dllPathFile = Path.Combine(repository.DirectoryInstalled, !string.IsNullOrEmpty(dllPath) ? dllPath : "notFound.error");
-                            DateTime lastUpdateLocal = DateTime.Parse(repository.LastUpdated.ToString());
-                            DateTime lastUpdateRemote = DateTime.Parse(githubRepository.LastUpdated.ToString());
-                            if (repository != null && lastUpdateRemote > lastUpdateLocal || !File.Exists(dllPathFile))
+                            DateTimeOffset lastUpdateLocal = repository.LastUpdated;
+                            DateTimeOffset lastUpdateRemote = githubRepository.LastUpdated;
+                            if (lastUpdateRemote > lastUpdateLocal || !File.Exists(dllPathFile))
                             {
                                 repositoryList.Add(githubRepository);
                             }
@@ -99,11 +97,11 @@ namespace RalviTor.Src.Functions
                 {
                     if (fileSystemInfo.Name != "Program")
                     {
-                        if (fileSystemInfo is FileInfo fileInfo)
+                        if (fileSystemInfo is FileInfo)
                         {
                             File.Delete(fileSystemInfo.FullName);
                         }
-                        else if (fileSystemInfo is DirectoryInfo dirInfo)
+                        else if (fileSystemInfo is DirectoryInfo)
                         {
                             Directory.Delete(fileSystemInfo.FullName, true);
                         }
