@@ -42,9 +42,9 @@ namespace RalviTor.Src.Functions
         {
             string NomeServidor = ConfigurationManager.AppSettings["NomeServidorSQL"];
             string[] logpsw = { "<sql-user>", "<sql-password>" };
-            string[] logpsw_ = { "<sql-user-dados>", "<sql-password-dados>" };
+            string[] logpswDados = { "<sql-user-dados>", "<sql-password-dados>" };
 
-            string[] logpswServer = (database == Database.PBS_SELMEDEX_DADOS) ? logpsw_ : logpsw;
+            string[] logpswServer = (database == Database.PBS_SELMEDEX_DADOS) ? logpswDados : logpsw;
 
             var con = new SqlConnection();
             try
@@ -63,7 +63,6 @@ namespace RalviTor.Src.Functions
             return con;
         }
 
-        private static SqlConnection con = new SqlConnection();
         public static SqlDataReader Reader(string Query, string[] Parametros = null, Database Database = Database.NONE)
         {
             try
@@ -130,8 +129,6 @@ namespace RalviTor.Src.Functions
 
         public async Task<int> Exec(string Query, string[] Parametros = null, Database Database = Database.NONE)
         {
-            int rowsCount = 0;
-
             try
             {
                 if (Query is null || Query == "") { return -1; }
