@@ -6,7 +6,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Web;
-using System.Web.UI;
 using RalviTor.Src.Functions;
 using RalviTor.Src.Modules;
 using RalviTor.Src.Properties;
@@ -53,13 +52,13 @@ namespace RalviTor.Server
                 NameValueCollection queryString = HttpUtility.ParseQueryString(uri.Query);
 
                 string filename = queryString["filename"];
-                string filenameProp = queryString["props"];
+                string props = queryString["props"];
                 // Faça o parse do JSON para o objeto
-                ReceivingFileProp propsFileDeserealize = JsonConvert.DeserializeObject<ReceivingFileProp>(filenameProp);
+                ReceivingFileProp propsFile = JsonConvert.DeserializeObject<ReceivingFileProp>(props);
 
 
                 //Pegao cada diretorio com base na prop
-                foreach (ReceivingPath directory in propsFileDeserealize.Directorys.ReceivingPath)
+                foreach (ReceivingPath directory in propsFile.Directorys.ReceivingPath)
                 {
                     // Salva o arquivo em cada um dos diretorio
                     string baseFullPath = Path.GetFullPath($"{directory.Path}\\");
