@@ -13,11 +13,9 @@ namespace RalviTor.Tests
         public void CadaConexaoDoHostFicaRegistradaNoBanco()
         {
             const string conexoes = "SELECT B.HOST, A.STATUS FROM DL_SOCKETS_USUARIOS_CONEXOES A JOIN DL_SOCKETS_USUARIOS B ON B.SOCKET_USUARIO = A.SOCKET_USUARIO WHERE B.HOST IN ('H1', 'H2') ORDER BY B.HOST, A.STATUS";
-            var clientes = new[] { "H1", "H2", "H1" }.Select((h, i) =>
-            {
-                if (i == 1) Ambiente.Esperar(() => Ambiente.Sqlite(conexoes).Length == 1); // H1 já registrado antes da segunda conexão de H1
-                return Ambiente.Conectar("/Modules?hostname=" + h);
-            }).ToList();
+            var clientes = new[] { Ambiente.Conectar("/Modules?hostname=H1") }.ToList();
+            Ambiente.Esperar(() => Ambiente.Sqlite(conexoes).Length == 1); // H1 já registrado antes da segunda conexão de H1
+            clientes.AddRange(new[] { "H2", "H1" }.Select(h => Ambiente.Conectar("/Modules?hostname=" + h)));
             Ambiente.Esperar(() => Ambiente.Sqlite(conexoes).Length == 3);
             clientes.ForEach(c => c.Close());
 
